@@ -36,7 +36,6 @@ namespace UserClassLib
 
         public double CalculateSalary(DateTime curDate)
         {
-            // Throws when Salary is null, which is its default.
             return this.Salary.Calculate(this.GetFullYearsByDate(curDate));
         }
 
@@ -47,6 +46,6 @@ namespace UserClassLib
         public string Division;
         public string Position;
         public DateTime JobStart;
-        public CSalary Salary;
+        public CSalary Salary = new CSalary();
     }
 }
