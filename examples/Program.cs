@@ -12,9 +12,10 @@ namespace Examples
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "002": return UnitTestQueue(args);
+                case "005": return FixtureList(args);
                 case "008": return UserClasses(args);
             }
-            Console.Error.WriteLine("usage: Examples.exe 002|008 ...");
+            Console.Error.WriteLine("usage: Examples.exe 002|005|008 ...");
             return 2;
         }
 
@@ -32,6 +33,22 @@ namespace Examples
                 Console.WriteLine("read " + read + ": " + list.Count + " class(es)");
                 foreach (Type t in list) Console.WriteLine("  " + t.FullName);
             }
+            return 0;
+        }
+
+        // 005: the tool's part: attach to the assembly at the given path, list its NUnit fixtures,
+        // detach.
+        static int FixtureList(string[] args)
+        {
+            tcAttributeReader.IaqAttributeReader reader = new tcAttributeReader.AttributeReader();
+            string error;
+            if (!reader.AttachToAssembly(args[1], out error))
+            {
+                Console.WriteLine("cannot attach: " + error);
+                return 1;
+            }
+            Console.Write(reader.GetTestFixtures());
+            reader.Detach();
             return 0;
         }
 
