@@ -12,10 +12,11 @@ namespace Examples
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "002": return UnitTestQueue(args);
+                case "003": return HookHelpers(args);
                 case "005": return FixtureList(args);
                 case "008": return UserClasses(args);
             }
-            Console.Error.WriteLine("usage: Examples.exe 002|005|008 ...");
+            Console.Error.WriteLine("usage: Examples.exe 002|003|005|008 ...");
             return 2;
         }
 

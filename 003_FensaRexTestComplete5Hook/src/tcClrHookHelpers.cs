@@ -492,14 +492,14 @@ namespace FensaRex.TestComplete5.Hook
 			// element type of toType.
 			Array target = Array.CreateInstance(toType.GetElementType(), dims, source_lobounds);
 
-			// The flat index is split with the first dimension varying fastest. For example, with
-			// dims {2,3} and i=4, pos becomes {0,2}.
+			// The flat index is split with the first dimension varying fastest, offset by each
+			// lower bound. For example, with dims {2,3}, lower bounds {1,0} and i=4, pos becomes {1,2}.
 			for (int i = 0; i < source.Length; i++)
 			{
 				int k = i;
 				for (int j = 0; j < rank; j++)
 				{
-					pos[j] = k % dims[j];
+					pos[j] = k % dims[j] + source_lobounds[j];
 					k /= dims[j];
 				}
 				Object value = source.GetValue(pos);
