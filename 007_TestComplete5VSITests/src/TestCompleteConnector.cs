@@ -1,4 +1,5 @@
 using System;
+using STUNDBLib;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Windows.Forms;

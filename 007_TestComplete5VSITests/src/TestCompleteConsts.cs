@@ -58,8 +58,8 @@ namespace TestComplete5.VSI.Tests
 
 		public static string GetProductName(TCClientApp clientApp)
 		{
-			// Any value other than tcaTestComplete maps to TestExecute.
-			if (clientApp == TCClientApp.tcaTestComplete )
+			// Any value other than TestComplete maps to TestExecute.
+			if (clientApp == TCClientApp.TestComplete )
 				return TestCompleteProductName;
 			else
 				return TestExecuteProductName;

@@ -1,4 +1,5 @@
 using System;
+using STUNDBLib;
 using Microsoft.VisualStudio.TestTools.Common;
 using Microsoft.VisualStudio.TestTools.Exceptions;
 

@@ -11,7 +11,7 @@ using Microsoft.VisualStudio.TestTools.Tips.TuipPackage;
 using Microsoft.VisualStudio.TestTools.Common;
 using Microsoft.VisualStudio.TestTools.Exceptions;
 using System.IO;
-using Microsoft.VisualStudio.TestTools.Resources;
+using STUNDBLib;
 using TCLIBRARY4Interop;
 
 namespace TestComplete5.VSI.Tests

@@ -63,11 +63,9 @@ namespace TestComplete5.VSI.Tests
 		/////////////////////////////////////////////////////// 
         public ICollection Load(string strLocation, ProjectData projectData, IWarningHandler warningHandler)
 		{
-            XmlTestReader xmlTestReader = new XmlTestReader();
-            object[] tests = xmlTestReader.Read(strLocation);
+            // A test file holds one test; a file that can't be read gives a default test.
+            object[] tests = new object[] { TestCompleteXMLSerializer.DeserializeTest(strLocation) };
 
-            // Sized to the number of elements read, so a file that holds no elements yields an
-            // empty collection.
             ArrayList loadTest = new ArrayList(tests.Length);
             for (int i = 0; i < tests.Length; i++)
             {
@@ -93,9 +91,8 @@ namespace TestComplete5.VSI.Tests
 		/////////////////////////////////////////////////////// 
 		public void Save(ITestElement[] rgTests, string strLocation, ProjectData projectData)
 		{
-            XmlTestWriter xmlTestWriter = new XmlTestWriter();
-            // ITestElement[] is passed as object[] through array covariance; nothing is copied.
-            xmlTestWriter.Write(strLocation, (object[])rgTests);			
+            // A test file holds one test: the first of those stored at this location.
+            TestCompleteXMLSerializer.SerializeTest((TestCompleteTest)rgTests[0], strLocation);
 		}
 
 		///////////////////////////////////////////////////////

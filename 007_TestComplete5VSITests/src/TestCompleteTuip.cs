@@ -38,7 +38,7 @@ namespace TestComplete5.VSI.Tests
 		///                                 service container.
 		/// </param>
 		/////////////////////////////////////////////////////
-		public TestCompleteTuip(IServiceProvider serviceProvider) : base(serviceProvider)
+		public TestCompleteTuip(System.IServiceProvider serviceProvider) : base(serviceProvider)
 		{
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using STUNDBLib;
 using System.Collections.Generic;
 using Microsoft.VisualStudio.TestTools.Common;
 using System.Resources;
