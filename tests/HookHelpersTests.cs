@@ -26,7 +26,7 @@ namespace Tests
             Assembly.Load(image);
             helper.Dispose();
             Assembly.Load(image);
-            Assert.Equal(new[] { "UserClassLib" }, reported.ToArray());
+            Assert.Single(reported, "UserClassLib");
             Assert.Throws<InvalidCastException>(() => new DomainHelper().Initialize(AppDomain.CurrentDomain, new object()));
         }
     }
