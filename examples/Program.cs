@@ -14,9 +14,10 @@ namespace Examples
                 case "002": return UnitTestQueue(args);
                 case "003": return HookHelpers(args);
                 case "005": return FixtureList(args);
+                case "007": return VisualStudio(args);
                 case "008": return UserClasses(args);
             }
-            Console.Error.WriteLine("usage: Examples.exe 002|003|005|008 ...");
+            Console.Error.WriteLine("usage: Examples.exe 002|003|005|007|008 ...");
             return 2;
         }
 

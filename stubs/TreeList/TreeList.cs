@@ -29,7 +29,7 @@ namespace DevExpress.XtraTreeList
 
     public class GetStateImageEventArgs : EventArgs
     {
-        internal GetStateImageEventArgs(TreeListNode node)
+        public GetStateImageEventArgs(TreeListNode node)
         {
             Node = node;
             NodeImageIndex = -1;
