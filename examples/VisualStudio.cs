@@ -15,18 +15,6 @@ namespace Examples
 {
     static partial class Program
     {
-        // Visual Studio's side of a test run: the run's variables and where results go.
-        class RunContext : IRunContext, ITestContext, ITestResultSink
-        {
-            readonly RunConfiguration config = new RunConfiguration(new TestRun(Guid.NewGuid()));
-            readonly RunContextVariables variables = new RunContextVariables();
-            public TestResult Result;
-            public RunConfiguration RunConfig { get { return config; } }
-            public RunContextVariables RunContextVariables { get { return variables; } }
-            public ITestResultSink ResultSink { get { return this; } }
-            public void AddResult(TestResult result) { Result = result; }
-        }
-
         static void PrintTest(TestCompleteTest test)
         {
             Console.WriteLine("test " + test.Name + ": project " + test.TestCompleteProjectFile + ", execute with " + test.ClientApp
@@ -85,7 +73,7 @@ namespace Examples
                 foreach (TestCompleteTest edited in tip.Load(saved, null, null)) PrintTest(edited);
             }
 
-            RunContext context = new RunContext();
+            TestRunContext context = new TestRunContext(new RunConfiguration(new TestRun(Guid.NewGuid())));
             ITestAdapter adapter = (ITestAdapter)Activator.CreateInstance(Type.GetType(test.Adapter, true), true);
             adapter.Initialize(context);
             adapter.Run(test, context);

@@ -249,23 +249,12 @@ namespace Tests
             Assert.Equal(1, StateImage(editor, login));
         }
 
-        class RunContext : IRunContext, ITestContext, ITestResultSink
-        {
-            readonly RunConfiguration config = new RunConfiguration(new TestRun(Guid.NewGuid()));
-            readonly RunContextVariables variables = new RunContextVariables();
-            public TestResult Result;
-            public RunConfiguration RunConfig { get { return config; } }
-            public RunContextVariables RunContextVariables { get { return variables; } }
-            public ITestResultSink ResultSink { get { return this; } }
-            public void AddResult(TestResult result) { Result = result; }
-        }
-
         [Fact]
         public void AdapterReportsThatTheToolCannotBeActivated()
         {
             TestCompleteTest test = Sample("Run");
             ITestAdapter adapter = (ITestAdapter)Activator.CreateInstance(Type.GetType(test.Adapter, true), true);
-            RunContext context = new RunContext();
+            TestRunContext context = new TestRunContext(new RunConfiguration(new TestRun(Guid.NewGuid())));
             adapter.Initialize(context);
             DateTime before = DateTime.UtcNow;
             adapter.Run(test, context);

@@ -200,6 +200,22 @@ namespace Microsoft.VisualStudio.TestTools.Execution
     {
         ITestResultSink ResultSink { get; }
     }
+
+    // The execution engine's context for a run: its configuration and variables, and the last result
+    // an adapter added.
+    public class TestRunContext : IRunContext, ITestContext, ITestResultSink
+    {
+        private readonly RunConfiguration runConfig;
+        private readonly RunContextVariables variables = new RunContextVariables();
+
+        public TestRunContext(RunConfiguration runConfig) { this.runConfig = runConfig; }
+
+        public RunConfiguration RunConfig { get { return runConfig; } }
+        public RunContextVariables RunContextVariables { get { return variables; } }
+        public ITestResultSink ResultSink { get { return this; } }
+        public TestResult Result { get; private set; }
+        public void AddResult(TestResult result) { Result = result; }
+    }
 }
 
 namespace Microsoft.VisualStudio.TestTools.TestAdapter
