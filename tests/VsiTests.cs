@@ -52,6 +52,30 @@ namespace Tests
         }
     }
 
+    // Visual Studio's project, faked: it records which item it was asked to open.
+    class FakeProject : IVsProject3
+    {
+        public uint Opened;
+        public Guid View = Guid.NewGuid();
+        public int OpenItem(uint itemid, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame)
+        {
+            Opened = itemid;
+            View = rguidLogicalView;
+            ppWindowFrame = null;
+            return 0;
+        }
+        public int IsDocumentInProject(string a, out int b, VSDOCUMENTPRIORITY[] c, out uint d) { throw new NotImplementedException(); }
+        public int GetMkDocument(uint a, out string b) { throw new NotImplementedException(); }
+        public int GetItemContext(uint a, out Microsoft.VisualStudio.OLE.Interop.IServiceProvider b) { throw new NotImplementedException(); }
+        public int GenerateUniqueItemName(uint a, string b, string c, out string d) { throw new NotImplementedException(); }
+        public int AddItem(uint a, VSADDITEMOPERATION b, string c, uint d, string[] e, IntPtr f, VSADDRESULT[] g) { throw new NotImplementedException(); }
+        public int RemoveItem(uint a, uint b, out int c) { throw new NotImplementedException(); }
+        public int ReopenItem(uint a, ref Guid b, string c, ref Guid d, IntPtr e, out IVsWindowFrame f) { throw new NotImplementedException(); }
+        public int AddItemWithSpecific(uint a, VSADDITEMOPERATION b, string c, uint d, string[] e, IntPtr f, uint g, ref Guid h, string i, ref Guid j, VSADDRESULT[] k) { throw new NotImplementedException(); }
+        public int OpenItemWithSpecific(uint a, uint b, ref Guid c, string d, ref Guid e, IntPtr f, out IVsWindowFrame g) { throw new NotImplementedException(); }
+        public int TransferItem(string a, string b, IVsWindowFrame c) { throw new NotImplementedException(); }
+    }
+
     public class VsiTests
     {
         const string TestFile = @"<TestCompleteTest ProjectFileName=""Orders.pjs"" ClientApplication=""TestExecute"">
@@ -287,6 +311,22 @@ namespace Tests
             Assert.Equal(result.Id, host.ResultControl.Result.Id);
             Assert.Equal("<html>log</html>", File.ReadAllText(host.ResultControl.Result.ResultFileName));
             Assert.Equal(".mht", Path.GetExtension(result.ResultFileName));
+        }
+
+        [Fact]
+        public void TuipOpensTheTestFileAndForgetsClosedResults()
+        {
+            FakeProject project = new FakeProject();
+            TestCompleteTuip tuip = new TestCompleteTuip(null);
+            tuip.InvokeEditor(new UIBlob(project, 7), Sample("Open"));
+            Assert.Equal(7u, project.Opened);
+            Assert.Equal(Guid.Empty, project.View);
+
+            TestCompleteResult result = new TestCompleteResult(new ComputerInfo("here"), Guid.NewGuid(), Sample("Closed"));
+            Hashtable windows = (Hashtable)typeof(TestCompleteTuip).GetField("resultWindowMapping", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            windows[result.Id] = 3;
+            tuip.CloseResultViewer(result);
+            Assert.False(windows.ContainsKey(result.Id));
         }
 
         [Fact]
