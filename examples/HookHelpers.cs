@@ -102,14 +102,14 @@ namespace Examples
             form.Invoke(new MethodInvoker(form.Close));
             ui.Join();
             Console.WriteLine("IsValidObject(closed form): " + invoke.IsValidObject(form));
-            UserClassesThroughMarshalHelper();
+            UserClassesThroughMarshalHelper(invoke);
             return 0;
         }
 
         // The converting calls on 008's classes, with values as the tool hands them over.
-        static void UserClassesThroughMarshalHelper()
+        static void UserClassesThroughMarshalHelper(WinFormsInvoke invoke)
         {
-            Type workerType = invokeFind("UserClassLib.CWorker");
+            Type workerType = invoke.FindType("UserClassLib.CWorker");
             object worker = marshal.CreateInstance(workerType);
             marshal.SetField3(workerType.GetField("FirstName"), worker, "Ann");
             marshal.SetField3(workerType.GetField("JobStart"), worker, "2015-06-15");
@@ -117,18 +117,13 @@ namespace Examples
             Console.WriteLine("CWorker: FirstName = " + Describe(marshal.GetField3(workerType.GetField("FirstName"), worker))
                 + ", JobStart = " + Describe(marshal.GetField3(workerType.GetField("JobStart"), worker)) + ", full years on 2025-06-14 = " + years);
 
-            Type allTypes = invokeFind("UserClassLib.AllTypes");
+            Type allTypes = invoke.FindType("UserClassLib.AllTypes");
             object all = marshal.CallConstructor3(allTypes.GetConstructor(Type.EmptyTypes), new object[0]);
             object[] alpha = (object[])marshal.GetField3(allTypes.GetField("fldCharArr_EnglishAlpha"), ((ObjectWrapper3)all).GetSource());
             Console.WriteLine("AllTypes.fldCharArr_EnglishAlpha: " + alpha.Length + " elements, " + alpha[0] + ".." + alpha[25]);
             marshal.SetField3(allTypes.GetField("fldStringArr"), ((ObjectWrapper3)all).GetSource(), new object[] { "one", "two" });
             object[] strings = (object[])marshal.GetField3(allTypes.GetField("fldStringArr"), ((ObjectWrapper3)all).GetSource());
             Console.WriteLine("AllTypes.fldStringArr set from object[]: " + Describe(strings[0]) + ", " + Describe(strings[1]));
-        }
-
-        static Type invokeFind(string name)
-        {
-            return new WinFormsInvoke().FindType(name);
         }
 
         static string Describe(object value)

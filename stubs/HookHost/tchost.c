@@ -85,6 +85,7 @@ uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
     deadline.tv_nsec += (long)(milliseconds % 1000) * 1000000L;
     if (deadline.tv_nsec >= 1000000000L) { deadline.tv_sec++; deadline.tv_nsec -= 1000000000L; }
     uint32_t result;
+    int timed_out = 0;
     pthread_mutex_lock(&lock);
     for (;;) {
         event_t *e = find(handle);
@@ -94,13 +95,9 @@ uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
             result = 0;
             break;
         }
+        if (timed_out) { result = WAIT_TIMEOUT; break; }
         if (milliseconds == INFINITE) pthread_cond_wait(&changed, &lock);
-        else if (pthread_cond_timedwait(&changed, &lock, &deadline) == ETIMEDOUT) {
-            e = find(handle);
-            result = !e ? WAIT_FAILED : e->signalled ? 0 : WAIT_TIMEOUT;
-            if (e && e->signalled && !e->manual) e->signalled = 0;
-            break;
-        }
+        else timed_out = pthread_cond_timedwait(&changed, &lock, &deadline) == ETIMEDOUT;
     }
     pthread_mutex_unlock(&lock);
     return result;
