@@ -234,6 +234,13 @@ namespace Tests
                 TreeListNode login = tree.Nodes[0];
                 Assert.Equal("Valid", login.Nodes[0].GetValue(Field<DevExpress.XtraTreeList.Columns.TreeListColumn>(editor, "testNameColumn")));
 
+                // Space right after loading toggles the first test, focused from the start, and its subtree.
+                Assert.Same(login, tree.FocusedNode);
+                Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Space));
+                Assert.False(test.Configuration[0].Enabled || test.Configuration[0][0].Enabled);
+                Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Space));
+                Assert.True(test.Configuration[0].Enabled && test.Configuration[0][0].Enabled && test.Configuration[0][1].Enabled);
+
                 // A click beside the state image only focuses the row; one on it toggles the subtree.
                 Raise(tree, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 2 * 18 + 5, 0));
                 Assert.True(test.Configuration[0][0].Enabled);

@@ -1,7 +1,8 @@
 // Stand-in for the DevExpress tree list (outside code that is not served): a small WinForms control
 // with only the members TestComplete5.VSI calls. It shows a header of column captions and every node,
 // indented by level, with its state image (asked for through GetStateImage) and its column texts; it
-// tells a click on a state image from other clicks and keeps the focused node.
+// tells a click on a state image from other clicks and keeps the focused node (the first node
+// appended, until another is clicked).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,6 +84,7 @@ namespace DevExpress.XtraTreeList
             TreeListNode parent = parentNodeId < 0 ? null : Find(nodes, parentNodeId);
             TreeListNode node = new TreeListNode(nextId++, this, parent == null ? 0 : parent.Level + 1);
             (parent == null ? nodes : parent.Nodes).Add(node);
+            if (FocusedNode == null) FocusedNode = node;
             Invalidate();
             return node;
         }
