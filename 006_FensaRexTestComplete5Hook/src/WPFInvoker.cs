@@ -44,9 +44,15 @@ namespace FensaRex.TestComplete5.Hook
     private static void InvokeDelegate(AuxiliaryStruct auxStruct)
     {
       // Stores the return value before signalling, so a thread woken by the event always sees the
-      // result.
-      auxStruct._result = auxStruct._delegate.DynamicInvoke(auxStruct._parameters);
-      auxStruct._event.Set();
+      // result; the event is set even when the call throws, so a waiting caller is not left blocked.
+      try
+      {
+        auxStruct._result = auxStruct._delegate.DynamicInvoke(auxStruct._parameters);
+      }
+      finally
+      {
+        auxStruct._event.Set();
+      }
     }
     private delegate void InvokeDelegate_Delegate(AuxiliaryStruct auxStruct);
     /// <summary>
@@ -76,32 +82,34 @@ namespace FensaRex.TestComplete5.Hook
       {
         AuxiliaryStruct auxStruct = new AuxiliaryStruct();
         auxStruct._delegate = delegat;
-        auxStruct._event = new ManualResetEvent(false);
-        auxStruct._parameters = parameters;
-        // Queued at the given priority; a low priority can stay pending while the UI thread is
-        // busy, which is what the retries cover.
-        DispatcherOperation dispatcherOperation = dispatcher.BeginInvoke(priority, _invokeDelegate, auxStruct);
-        DispatcherOperationStatus operationStatus = dispatcherOperation.Wait(_waitInterval);
-
-        switch (operationStatus)
+        using (auxStruct._event = new ManualResetEvent(false))
         {
-          case DispatcherOperationStatus.Completed:
-            return auxStruct._result;
-          case DispatcherOperationStatus.Pending:
-            // If Abort fails the operation has started or finished in the meantime, so the result
-            // is waited for instead of queuing a second call.
-            if (!dispatcherOperation.Abort())
-            {
-              auxStruct._event.WaitOne();//wait till it completes
+          auxStruct._parameters = parameters;
+          // Queued at the given priority; a low priority can stay pending while the UI thread is
+          // busy, which is what the retries cover.
+          DispatcherOperation dispatcherOperation = dispatcher.BeginInvoke(priority, _invokeDelegate, auxStruct);
+          DispatcherOperationStatus operationStatus = dispatcherOperation.Wait(_waitInterval);
+
+          switch (operationStatus)
+          {
+            case DispatcherOperationStatus.Completed:
               return auxStruct._result;
-            }
-            // Only a successfully aborted call is retried, so the delegate never runs twice.
-            break; //continue retrying
-          case DispatcherOperationStatus.Executing:
-            // Once the call is running it cannot be aborted, so this waits with no timeout; a call
-            // that never returns blocks the caller.
-            auxStruct._event.WaitOne();//wait till done
-            return auxStruct._result;
+            case DispatcherOperationStatus.Pending:
+              // If Abort fails the operation has started or finished in the meantime, so the result
+              // is waited for instead of queuing a second call.
+              if (!dispatcherOperation.Abort())
+              {
+                auxStruct._event.WaitOne();//wait till it completes
+                return auxStruct._result;
+              }
+              // Only a successfully aborted call is retried, so the delegate never runs twice.
+              break; //continue retrying
+            case DispatcherOperationStatus.Executing:
+              // Once the call is running it cannot be aborted, so this waits with no timeout; a call
+              // that never returns blocks the caller.
+              auxStruct._event.WaitOne();//wait till done
+              return auxStruct._result;
+          }
         }
       }
       // Reached only when every attempt stayed pending and was aborted.
