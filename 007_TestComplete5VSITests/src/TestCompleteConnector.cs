@@ -3,6 +3,7 @@ using STUNDBLib;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Windows.Forms;
+using System.Threading;
 
 namespace TestComplete5.VSI.Tests
 {
@@ -135,8 +136,8 @@ namespace TestComplete5.VSI.Tests
             if (comServer != null)
             {
                 // Counted before the registration check; the failure path below releases the
-                // objects but leaves the count raised.
-                comObjectRefCount ++;
+                // objects and takes the count back.
+                Interlocked.Increment(ref comObjectRefCount);
                 comManager = (ITestCompleteCOMManager)comServer;
                 baseManager = comManager.Manager;
                 if (!CheckRegistration(baseManager))
@@ -153,6 +154,7 @@ namespace TestComplete5.VSI.Tests
                     comManager = null;
                     Marshal.ReleaseComObject(comServer);
                     comServer = null;
+                    Interlocked.Decrement(ref comObjectRefCount);
                     return false;
                 }
                 integrationManager = comManager.Integration;
@@ -170,10 +172,13 @@ namespace TestComplete5.VSI.Tests
         /// </summary>
         private void Dispose(bool disposing)
         {
-            if (!disposed)
+            // Only a connector that obtained the server was counted.
+            if (!disposed && comServer != null)
             {
-                comObjectRefCount --;
-                if (comObjectRefCount > 0)
+                // Marked before returning early, so a second Dispose never decrements the shared
+                // count again.
+                disposed = true;
+                if (Interlocked.Decrement(ref comObjectRefCount) > 0)
                 {
                     return;
                 }
@@ -209,8 +214,6 @@ namespace TestComplete5.VSI.Tests
                     comServer = null;
                 }
             }
-            // Set even when returning early is skipped, so a second Dispose never decrements the
-            // shared count again.
             disposed = true;
         }
 
