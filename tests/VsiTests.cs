@@ -256,6 +256,9 @@ namespace Tests
                 Assert.True(test.Configuration[0][1].Enabled);
                 Field<RadioButton>(editor, "testCompleteRB").Checked = true;
                 Assert.Equal(TCClientApp.TestComplete, test.ClientApp);
+                // With no node in the tree, Space does nothing.
+                tree.Nodes.Clear();
+                Raise(tree, "OnKeyDown", new KeyEventArgs(Keys.Space));
             }
             ITip tip = Tip();
             tip.Save(new ITestElement[] { pane.Test }, test.Storage, null);

@@ -349,34 +349,34 @@ namespace TestComplete5.VSI.Tests
 
         private void selectProjectButton_Click(object sender, System.EventArgs e)
         {
-            OpenFileDialog openDialog = new OpenFileDialog();
-
-            // Opens the dialog in the current project's folder only when that file still exists.
-            if ( File.Exists(CurrentEditingTest.TestCompleteProjectFile) )
-                openDialog.InitialDirectory = Path.GetDirectoryName(CurrentEditingTest.TestCompleteProjectFile);
-
-            openDialog.Filter = "TestComplete 5 project (*.mds; *.pjs)|*.mds;*.pjs|All files (*.*)|*.*";
-            openDialog.FilterIndex = 0 ;
-            openDialog.RestoreDirectory = true ;
-            openDialog.ValidateNames = true ;
-
-            if (openDialog.ShowDialog() == DialogResult.OK )
+            using (OpenFileDialog openDialog = new OpenFileDialog())
             {
-                string errorText = "";
-                // UpdateConfig replaces the whole test configuration, so the tree is refilled
-                // afterwards; HandleChange comes first so the editor records the test as modified.
-                if ( CurrentEditingTest.UpdateConfig(openDialog.FileName, ref errorText) )
+                // Opens the dialog in the current project's folder only when that file still exists.
+                if ( File.Exists(CurrentEditingTest.TestCompleteProjectFile) )
+                    openDialog.InitialDirectory = Path.GetDirectoryName(CurrentEditingTest.TestCompleteProjectFile);
+
+                openDialog.Filter = "TestComplete 5 project (*.mds; *.pjs)|*.mds;*.pjs|All files (*.*)|*.*";
+                openDialog.FilterIndex = 0 ;
+                openDialog.RestoreDirectory = true ;
+                openDialog.ValidateNames = true ;
+
+                if (openDialog.ShowDialog() == DialogResult.OK )
                 {
-                    projectTextBox.Text = openDialog.FileName;
-                    HandleChange();
-                    FillTestTreeView();
-                }
-                else
-                {
-                    MessageBox.Show(string.Format("Error: {0}", errorText));
+                    string errorText = "";
+                    // UpdateConfig replaces the whole test configuration, so the tree is refilled
+                    // afterwards; HandleChange comes first so the editor records the test as modified.
+                    if ( CurrentEditingTest.UpdateConfig(openDialog.FileName, ref errorText) )
+                    {
+                        projectTextBox.Text = openDialog.FileName;
+                        HandleChange();
+                        FillTestTreeView();
+                    }
+                    else
+                    {
+                        MessageBox.Show(string.Format("Error: {0}", errorText));
+                    }
                 }
             }
-
         }
 
         private void refreshProjectButton_Click(object sender, System.EventArgs e)
@@ -419,8 +419,9 @@ namespace TestComplete5.VSI.Tests
 
         private void testTreeList_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
-            // Space toggles the focused node using the same rule as clicking its checkbox.
-            if (e.KeyData == Keys.Space)
+            // Space toggles the focused node using the same rule as clicking its checkbox; with no
+            // focused node (an empty tree) it does nothing.
+            if (e.KeyData == Keys.Space && testTreeView.FocusedNode != null)
             {
                 testTreeView.BeginUpdate();
                 try
@@ -496,9 +497,9 @@ namespace TestComplete5.VSI.Tests
                                 System.Threading.Thread.Sleep(1000);
                                 SetForegroundWindow(shell.MainWindowHandle);
                             }
-                            // 3 is the Win32 SW_MAXIMIZE show command; unlike the calls above,
-                            // this line runs even when shell is null.
-                            ShowWindowAsync(shell.MainWindowHandle, 3);
+                            // 3 is the Win32 SW_MAXIMIZE show command.
+                            if (shell != null)
+                                ShowWindowAsync(shell.MainWindowHandle, 3);
                         }
                         else if (shell != null)
                             SwitchToThisWindow(shell.MainWindowHandle, false);
