@@ -89,18 +89,19 @@ namespace TestComplete5.VSI.Tests
 					string oldTestHash = test.Configuration.ConfigHash;	
 
 					TaqRunMode oldRunMode = tcConnector.BaseManager.RunMode;					
-					// Forces an unattended run. The previous mode is restored in the inner
-					// finally, which is only entered once the project has opened and the hash
-					// check has passed.
+					// Forces an unattended run. The previous mode is restored before a missing or
+					// unopened project is reported, and otherwise in the inner finally.
 					tcConnector.BaseManager.RunMode = TaqRunMode.rmWithNoUserInteraction;
 
 					if ( ! File.Exists(test.TestCompleteProjectFile) )
 					{
+						tcConnector.BaseManager.RunMode = oldRunMode;
 						throw new ApplicationException( String.Format("File not found {0}", test.TestCompleteProjectFile));
 					}
 
 					if ( ! tcConnector.ProjectSuiteManager.Open(test.TestCompleteProjectFile) )
 					{
+						tcConnector.BaseManager.RunMode = oldRunMode;
 						throw new ApplicationException( String.Format("Cannot open project {0}", test.TestCompleteProjectFile));
 					}
 
@@ -110,16 +111,16 @@ namespace TestComplete5.VSI.Tests
 					// afterwards, the second is modified for this run.
 					ItcTestIntegrationConfig curTestConfig = itim.GetTestConfig();
 				
-					// The saved test configuration was built against the project's configuration
-					// hash. If the project has changed since, the run fails instead of applying
-					// settings that no longer match.
-					if ( test.Configuration.ConfigHash != oldTestConfig.GetConfigHash() )
-					{
-						throw new ApplicationException( String.Format("TestComplete project {0} changed.", projectPath));
-					}
-										
 					try
 					{
+						// The saved test configuration was built against the project's configuration
+						// hash. If the project has changed since, the run fails instead of applying
+						// settings that no longer match.
+						if ( test.Configuration.ConfigHash != oldTestConfig.GetConfigHash() )
+						{
+							throw new ApplicationException( String.Format("TestComplete project {0} changed.", projectPath));
+						}
+
 						test.Configuration.ApplyToConfig(curTestConfig);						
 						
 						// This test's settings are applied to the project only for this run; the
