@@ -102,6 +102,8 @@ namespace Tests
             Assert.Equal(Color.Red, sample.Shade);
             helper.SetField3(typeof(Sample).GetField("Shades"), sample, new object[] { "red", 2, new ObjectWrapper3("Green") });
             Assert.Equal(new[] { Color.Red, Color.Green, Color.Green }, sample.Shades);
+            helper.SetField3(typeof(Sample).GetField("Shades"), sample, null);
+            Assert.Null(sample.Shades);
 
             Array grid = Array.CreateInstance(typeof(object), new[] { 2, 3 }, new[] { 1, 0 });
             for (int i = 0; i < 6; i++) grid.SetValue((i * 10).ToString(), 1 + i % 2, i / 2);

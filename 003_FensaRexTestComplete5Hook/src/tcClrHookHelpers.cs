@@ -57,8 +57,9 @@ namespace FensaRex.TestComplete5.Hook
 
 		public void Dispose()
 		{
-			// Does nothing if Initialize was never called.
+			// Does nothing if Initialize was never called or Dispose already ran.
 			if (!isInitialized) return;
+			isInitialized = false;
 			// A new delegate with the same target and method compares equal, so this removes the
 			// handler added in Initialize.
 			domain.AssemblyLoad -= new AssemblyLoadEventHandler(OnAssemblyLoad);
@@ -474,7 +475,8 @@ namespace FensaRex.TestComplete5.Hook
 				return arg;
 			}
 						
-			// converting array
+			// converting array; null stays null
+			if (arg == null) return null;
 			Array source = (Array) arg;
 			int rank = source.Rank;
 			int[] source_lobounds = new int[rank];
