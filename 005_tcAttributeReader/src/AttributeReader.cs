@@ -40,12 +40,21 @@ namespace tcAttributeReader
             {
                 string temp = "";
 
-                // GetTypes throws ReflectionTypeLoadException if any type fails to load, and
-                // nothing here catches it.
-                Type[] t = this.assembly.GetTypes();
+                // GetTypes throws ReflectionTypeLoadException if any type fails to load; the types
+                // that did load are still listed, the others come back as null.
+                Type[] t;
+                try
+                {
+                    t = this.assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    t = e.Types;
+                }
 
                 foreach (Type type in t)
                 {
+                    if (type == null) continue;
                     // Passing true also matches fixtures that inherit the attribute from a base
                     // class.
                     object[] attributes = type.GetCustomAttributes((typeof(NUnit.Framework.TestFixtureAttribute)), true);
