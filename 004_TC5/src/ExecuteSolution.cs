@@ -67,8 +67,9 @@ namespace TC5
                 }
                 return true;
             }
-            catch
+            catch (System.Exception E)
             {
+                Log.LogErrorFromException(E);
                 return false;
             }
         }

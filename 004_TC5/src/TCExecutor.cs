@@ -68,6 +68,10 @@ namespace TC5
             {
                 AddLogItem(new TCLogItem(E.Message, TCLogItemType.itError));
             }
+            finally
+            {
+                tcProcess.Dispose();
+            }
             return false;
         }
 
