@@ -57,7 +57,7 @@ namespace Examples
             return Marshal.GetFunctionPointerForDelegate(function).ToInt64();
         }
 
-        // 003: the test tool's part. Arguments: salary base, full years, a sum and a rate to convert.
+        // tcClrHookHelpers: the test tool's part. Arguments: salary base, full years, a sum and a rate to convert.
         static int HookHelpers(string[] args)
         {
             DomainHelper domain = new DomainHelper();
@@ -106,7 +106,7 @@ namespace Examples
             return 0;
         }
 
-        // The converting calls on 008's classes, with values as the tool hands them over.
+        // The converting calls on UserClassLib's classes, with values as the tool hands them over.
         static void UserClassesThroughMarshalHelper(WinFormsInvoke invoke)
         {
             Type workerType = invoke.FindType("UserClassLib.CWorker");

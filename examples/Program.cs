@@ -11,17 +11,17 @@ namespace Examples
         {
             switch (args.Length > 0 ? args[0] : "")
             {
-                case "002": return UnitTestQueue(args);
-                case "003": return HookHelpers(args);
-                case "005": return FixtureList(args);
-                case "007": return VisualStudio(args);
-                case "008": return UserClasses(args);
+                case "TestComplete": return UnitTestQueue(args);
+                case "tcClrHookHelpers": return HookHelpers(args);
+                case "tcAttributeReader": return FixtureList(args);
+                case "TestComplete5.VSI": return VisualStudio(args);
+                case "UserClassLib": return UserClasses(args);
             }
-            Console.Error.WriteLine("usage: Examples.exe 002|003|005|007|008 ...");
+            Console.Error.WriteLine("usage: Examples.exe TestComplete|tcClrHookHelpers|tcAttributeReader|TestComplete5.VSI|UserClassLib ...");
             return 2;
         }
 
-        // 002: the tool's part: a test assembly queues its classes, the tool reads them twice.
+        // TestComplete: the tool's part: a test assembly queues its classes, the tool reads them twice.
         // Arguments: type names to queue.
         static int UnitTestQueue(string[] args)
         {
@@ -38,7 +38,7 @@ namespace Examples
             return 0;
         }
 
-        // 005: the tool's part: attach to the assembly at the given path, list its NUnit fixtures,
+        // tcAttributeReader: the tool's part: attach to the assembly at the given path, list its NUnit fixtures,
         // detach.
         static int FixtureList(string[] args)
         {
@@ -54,7 +54,7 @@ namespace Examples
             return 0;
         }
 
-        // 008: arguments: job start (yyyy-mm-dd), date to pay on (yyyy-mm-dd), then optionally a
+        // UserClassLib: arguments: job start (yyyy-mm-dd), date to pay on (yyyy-mm-dd), then optionally a
         // salary base and a sheet number for the Excel report.
         static int UserClasses(string[] args)
         {

@@ -32,7 +32,7 @@ namespace Examples
             }
         }
 
-        // 007: Visual Studio's part. Arguments: a .tc5test file, where to save it, and optionally a
+        // TestComplete5.VSI: Visual Studio's part. Arguments: a .tc5test file, where to save it, and optionally a
         // log file for the result viewer. The editor window stays until it is closed; an edited test is
         // then saved through the TIP.
         static int VisualStudio(string[] args)
