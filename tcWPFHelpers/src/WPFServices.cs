@@ -162,7 +162,7 @@ namespace FensaRex.TestComplete5.Hook {
       // internal service directly from any other thread would touch the element across threads,
       // which WPF rejects.
       if (dobj.CheckAccess())
-        return this._services.GetChildren((DependencyObject)dependencyObject);
+        return this._services.GetChildren(dobj);
       else {
         Dispatcher dispatcher = dobj.Dispatcher;
         DispatcherPriority dispPriority
@@ -287,7 +287,7 @@ namespace FensaRex.TestComplete5.Hook {
       // take a Visual.
       Visual vi = (Visual)visual;
       if (vi.CheckAccess())
-        return this._services.IsVisualRoot((Visual)visual);
+        return this._services.IsVisualRoot(vi);
       else {
         Dispatcher dispatcher = vi.Dispatcher;
         DispatcherPriority dispPriority
@@ -309,7 +309,7 @@ namespace FensaRex.TestComplete5.Hook {
 
       Visual vi = (Visual)visual;
       if (vi.CheckAccess())
-        return this._services.VisualToTCNode((Visual)visual);
+        return this._services.VisualToTCNode(vi);
       else {
         Dispatcher dispatcher = vi.Dispatcher;
         DispatcherPriority dispPriority

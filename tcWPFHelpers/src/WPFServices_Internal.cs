@@ -531,10 +531,9 @@ internal class WPFServices_Internal
 			{
 				if (CanHookObjectBeCreated(childVisual))
 				{
-					Visual v = childVisual as Visual;
-					if (v is FrameworkElement)
+					if (childVisual is FrameworkElement)
 					{
-						FrameworkElement fe = v as FrameworkElement;
+						FrameworkElement fe = childVisual as FrameworkElement;
 						DependencyObject templatedParent = GetTemplatedParent(fe);
 						if (templatedParent == null)
 						{
@@ -605,7 +604,7 @@ internal class WPFServices_Internal
 					{
 						bool shouldAdd = true;
 						Visual visual = e as Visual;
-						if (visual != null &&  PresentationSource_FromVisual(visual as Visual) == null)
+						if (visual != null &&  PresentationSource_FromVisual(visual) == null)
 						{
 							shouldAdd = false;
 						}
@@ -740,15 +739,15 @@ internal class WPFServices_Internal
 	{
 		Type tmpltParentType = null;
 		        
-		DependencyObject tformatedParentResult = FrameworkElement_getTemplatedParent(fe);
-		if (tformatedParentResult != null)
+		DependencyObject templatedParentResult = FrameworkElement_getTemplatedParent(fe);
+		if (templatedParentResult != null)
 		{
-			tmpltParentType = tformatedParentResult.GetType();
+			tmpltParentType = templatedParentResult.GetType();
 		}
 		else
 		{
-			bool visualParentRetrived = false;
-			DependencyObject	visualParent2Whom = null;
+			bool visualParentRetrieved = false;
+			DependencyObject	visualParent = null;
 			Type objType = fe.GetType();
 			foreach (TCTreeCorrectionNegativeRule rule in _TCTreeCorrectionNegativeRules)
 			{
@@ -756,24 +755,24 @@ internal class WPFServices_Internal
 				{
 					if (rule._visualParentType != null)
 					{
-						if (!visualParentRetrived)
+						if (!visualParentRetrieved)
 						{
-							visualParent2Whom = VisualTreeHelper_GetParent(fe);
-							visualParentRetrived = true;
+							visualParent = VisualTreeHelper_GetParent(fe);
+							visualParentRetrieved = true;
 						}
 						
-						if (visualParent2Whom == null || !IsSameTypeOrDescendant(visualParent2Whom.GetType(), rule._visualParentType))
+						if (visualParent == null || !IsSameTypeOrDescendant(visualParent.GetType(), rule._visualParentType))
 							continue;
 					}
 					
-					if (!visualParentRetrived)
+					if (!visualParentRetrieved)
 					{
-						visualParent2Whom = VisualTreeHelper_GetParent(fe);
-						visualParentRetrived = true;
+						visualParent = VisualTreeHelper_GetParent(fe);
+						visualParentRetrieved = true;
 					}
 					
-					if (visualParent2Whom != null)
-						return visualParent2Whom;
+					if (visualParent != null)
+						return visualParent;
 				}
 			}
 
@@ -782,7 +781,7 @@ internal class WPFServices_Internal
 
 		Type highestTmpltParentType = null;
 		// retrieve object name
-		string tmpltParentName = null;
+		string objectName = null;
 		foreach (TCTreeCorrectionPositiveRule rule in _TCTreeCorrectionPositiveRules)
 		{
 			Type objType = fe.GetType();
@@ -793,13 +792,13 @@ internal class WPFServices_Internal
 				{
 					if (rule._objectName != null)
 					{
-						if (tmpltParentName == null)
+						if (objectName == null)
 						{
 							// The name is read at most once and reused by later rules.
-							tmpltParentName = (string)GetPropertyValue(fe, "Name");
+							objectName = (string)GetPropertyValue(fe, "Name");
 						}
 
-						if (!rule._objectName.Equals(tmpltParentName))
+						if (!rule._objectName.Equals(objectName))
 							continue;
 					}
 
@@ -810,16 +809,16 @@ internal class WPFServices_Internal
 						// GetHighestLevelTemplatedParent should to called only once there
 						if (highestTmpltParentType == null)
 						{
-							if (tformatedParentResult is FrameworkElement)
+							if (templatedParentResult is FrameworkElement)
 							{
-								DependencyObject highestTformatedParentResult = GetHighestLevelTemplatedParent((FrameworkElement)tformatedParentResult);
-								if (highestTformatedParentResult == null)
+								DependencyObject highestTemplatedParentResult = GetHighestLevelTemplatedParent((FrameworkElement)templatedParentResult);
+								if (highestTemplatedParentResult == null)
 								{
 									highestTmpltParentType = tmpltParentType;
 								}
 								else
 								{
-									highestTmpltParentType = highestTformatedParentResult.GetType();
+									highestTmpltParentType = highestTemplatedParentResult.GetType();
 								}
 							}
 							else
@@ -833,13 +832,13 @@ internal class WPFServices_Internal
 					}
 					// if we are here, the we found positive rule
 					// declare visual parent is not templated parent
-					tformatedParentResult = null;
+					templatedParentResult = null;
 					break;
 				}
 			}
 		}
 		
-		return tformatedParentResult;
+		return templatedParentResult;
 	}
 	
 	/// <summary>
