@@ -11,8 +11,7 @@ namespace TestComplete5.VSI.Tests
 	internal class TestCompleteConsts
 	{
 		/// <summary>
-		/// Repeats the literal in the package's DefaultRegistryRoot attribute; the two must be kept
-		/// in step.
+		/// The registry root that the package's DefaultRegistryRoot attribute names.
 		/// </summary>
 		public const string DefaultRegistryRoot = @"Software\Microsoft\VisualStudio\8.0";
 

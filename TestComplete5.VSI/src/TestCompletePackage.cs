@@ -33,7 +33,7 @@ namespace TestComplete5.VSI.Tests
 	// This attribute is used by regpkg to register this class as a package
 	// The package guid identifies this package
 	//////////////////////////////////////////////////////////
-	[DefaultRegistryRoot("Software\\Microsoft\\VisualStudio\\8.0")]
+	[DefaultRegistryRoot(TestCompleteConsts.DefaultRegistryRoot)]
 	[Guid("C126546F-56CF-420e-B16F-9A7E7B2079B7")] // Do not change the Guid value, other add-ons will need this value when extending your test type
 	
 	//////////////////////////////////////////////////////////

@@ -10,7 +10,7 @@ namespace TestComplete5.VSI.Tests
     /// </summary>
     /// 
     [Serializable]
-    [System.Runtime.InteropServices.Guid("D5DA8B75-91DC-420f-9FA6-C7DAF0B1C827")]
+    [System.Runtime.InteropServices.Guid(TestCompleteConsts.TestTypeID)]
     public class TestCompleteTest : TestElement
     {
         public TestCompleteTest()
@@ -47,9 +47,9 @@ namespace TestComplete5.VSI.Tests
         }
 
         /// <summary>
-        /// Shares its GUID with the class's Guid attribute; the two have to stay identical.
+        /// Made from the same id as the class's Guid attribute, TestCompleteConsts.TestTypeID.
         /// </summary>
-        public static readonly TestType GlobalTestType = new TestType(new Guid("D5DA8B75-91DC-420f-9FA6-C7DAF0B1C827"));
+        public static readonly TestType GlobalTestType = new TestType(new Guid(TestCompleteConsts.TestTypeID));
 
         public override object Clone()
         {
@@ -131,7 +131,7 @@ namespace TestComplete5.VSI.Tests
             {
                 if (!tcConnector.Initialized)
                 {
-                    errorString = string.Format("Cannot initialize {0}", TestCompleteConsts.GetProductName(clientApp));
+                    errorString = string.Format(TestCompleteConsts.CannotInitializeProduct, TestCompleteConsts.GetProductName(clientApp));
                     return false;
                 }
                 ItcTestIntegrationConfig newConfig = null;

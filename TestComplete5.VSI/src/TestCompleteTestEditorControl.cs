@@ -64,12 +64,12 @@ namespace TestComplete5.VSI.Tests
 
         public override string FileExtension 
         {
-            get { return ".tc5test"; }
+            get { return TestCompleteConsts.TestFileExtension; }
         }
 
         public override string FilterName
         {
-            get { return "TestComplete 5 Test"; }
+            get { return TestCompleteConsts.TestFileFilterName; }
         }
 
         protected override void HandleChange()
@@ -355,7 +355,7 @@ namespace TestComplete5.VSI.Tests
                 if ( File.Exists(CurrentEditingTest.TestCompleteProjectFile) )
                     openDialog.InitialDirectory = Path.GetDirectoryName(CurrentEditingTest.TestCompleteProjectFile);
 
-                openDialog.Filter = "TestComplete 5 project (*.mds; *.pjs)|*.mds;*.pjs|All files (*.*)|*.*";
+                openDialog.Filter = TestCompleteConsts.TestCompleteProjectFilter;
                 openDialog.FilterIndex = 0 ;
                 openDialog.RestoreDirectory = true ;
                 openDialog.ValidateNames = true ;

@@ -27,9 +27,7 @@ namespace TestComplete5.VSI.Tests
 		/////////////////////////////////////////////
 		protected override string EditorCaption
 		{
-			// This literal repeats TestCompleteConsts.TestEditorCaption; changing one does not
-			// change the other.
-			get { return "TestComplete 5 Test"; } 
+			get { return TestCompleteConsts.TestEditorCaption; } 
 		}
 
 

@@ -8,7 +8,7 @@ using TestComplete5.VSI.Tests;
 namespace TestComplete5.VSI.Tests
 {
     [Serializable]
-    [System.Runtime.InteropServices.Guid("EA7CE002-8086-4f0c-87A8-03513209B371")]
+    [System.Runtime.InteropServices.Guid(TestCompleteConsts.TestContainerID)]
     class TestContainer
     {
         protected List<TestsConfigurationItem> tests = new List<TestsConfigurationItem>();
@@ -84,7 +84,7 @@ namespace TestComplete5.VSI.Tests
     }
 
     [Serializable]
-    [System.Runtime.InteropServices.Guid("7E2BBFE2-35B9-4cdc-B7A8-B8B841595293")]
+    [System.Runtime.InteropServices.Guid(TestCompleteConsts.TestConfigID)]
     class TestsConfiguration : TestContainer, ICloneable
     {
         [PersistenceElementName("ConfigHash")]
