@@ -122,8 +122,7 @@ namespace TestComplete5.VSI.Tests
 			{
 				// The package is passed as the Tuip's service provider, so the Tuip resolves
 				// services through this package.
-				TestCompleteTuip tuip = new TestCompleteTuip(this);
-				return tuip;
+				return new TestCompleteTuip(this);
 			}
 
 			return null;

@@ -28,7 +28,7 @@ namespace TestComplete5.VSI.Tests
 
         protected IServiceProvider VSServiceProvider
         {
-            get { return TestCompletePackage.Instance as IServiceProvider; }
+            get { return TestCompletePackage.Instance; }
         }
 
         internal TestCompleteResult Result

@@ -14,7 +14,7 @@ namespace TestComplete5.VSI.Tests
         /// The package instance must exist before this pane is created, since it supplies the
         /// service provider.
         /// </summary>
-        public TestCompleteResultViewHost() : base(TestCompletePackage.Instance as IServiceProvider)
+        public TestCompleteResultViewHost() : base(TestCompletePackage.Instance)
         {
         }
 
