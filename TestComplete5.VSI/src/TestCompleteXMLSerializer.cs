@@ -74,10 +74,10 @@ namespace TestComplete5.VSI.Tests
             XmlAttribute configItemMonikerAttribute = document.CreateAttribute(configItemMonikerAttrib);
             configItemMonikerAttribute.Value = configItem.Moniker;
             configItemElement.Attributes.Append(configItemMonikerAttribute);
-            XmlAttribute configItemEnabledAttributte = document.CreateAttribute(configItemEnabledAttrib);
+            XmlAttribute configItemEnabledAttribute = document.CreateAttribute(configItemEnabledAttrib);
             // bool.ToString gives "True" or "False", which bool.TryParse accepts on load.
-            configItemEnabledAttributte.Value = configItem.Enabled.ToString();
-            configItemElement.Attributes.Append(configItemEnabledAttributte);
+            configItemEnabledAttribute.Value = configItem.Enabled.ToString();
+            configItemElement.Attributes.Append(configItemEnabledAttribute);
             SerializeTestContainer(configItemElement, configItem);
             toElement.AppendChild(configItemElement);
         }
